@@ -4,6 +4,7 @@ using System.Text;
 using System.Security.Cryptography;
 
 using Godot;
+using File = System.IO.File;
 
 namespace Client.Global
 {

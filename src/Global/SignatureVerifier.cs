@@ -10,8 +10,8 @@ namespace Client.Global {
     internal static class VerificationState {
         internal static string GameId;
         internal static bool IsVerified;
-        internal static string PurchaseCode = Client.Utils.PurchaseCode;
-        internal static string VerificationKey = Client.Utils.VerificationKey;
+        internal static string PurchaseCode = Client.Global.Utils.PurchaseCode;
+        internal static string VerificationKey = Client.Global.Utils.VerificationKey;
     }
     public static class SignatureVerifier {
     /// <summary>

@@ -194,8 +194,8 @@ namespace Client.Global
 
             this.HardnessOffset += 1;
 
-            // Since the check is greater-than, difficulty rises on every 9th enemy, not every 8th.
-            if(this.HardnessOffset > HarderPerEnemy)
+            // Difficulty rises on every 8th enemy.
+            if(this.HardnessOffset >= HarderPerEnemy)
             {
                 this.MakeGameHarder();
 
