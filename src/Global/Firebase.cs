@@ -13,9 +13,12 @@ namespace Client.Global
     /// </summary>
     public class Firebase : Node
     {
-        protected static string FireBaseDB { get; set; }
+        protected static string FireBaseDB { get; set; } = Environment.GetEnvironmentVariable("FIREBASE_DB");
 
-        protected static string APIKey { get; set; }
+        protected static string APIKey { get; set; } = Environment.GetEnvironmentVariable("FIREBASE_API_KEY");
+
+        /// <summary>What comes before the sign-in services' hosts: a local emulator's address, or https://.</summary>
+        protected static string AuthHost { get; set; } = Environment.GetEnvironmentVariable("FIREBASE_AUTH_HOST") ?? "https://";
 
         private ASCIIEncoding AsciiDecode { get; set; }
 
@@ -31,8 +34,8 @@ namespace Client.Global
         {
             // Both endpoints carry the API key in the query string. They are built in _Ready, so
             // the static APIKey must already be set before this node enters the tree.
-            this.SignInURL = $"https://identitytoolkit.googleapis.com/v1/accounts:signUp?key={Firebase.APIKey}";
-            this.TokenSignInURL = $"https://securetoken.googleapis.com/v1/token?key={Firebase.APIKey}";
+            this.SignInURL = $"{Firebase.AuthHost}identitytoolkit.googleapis.com/v1/accounts:signUp?key={Firebase.APIKey}";
+            this.TokenSignInURL = $"{Firebase.AuthHost}securetoken.googleapis.com/v1/token?key={Firebase.APIKey}";
             this.AsciiDecode = new ASCIIEncoding();
 
             this.Globals = GetNode("/root/global_variables");

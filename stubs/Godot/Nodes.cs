@@ -189,7 +189,7 @@ namespace Godot
                 var headers = response.Headers.Concat(response.Content.Headers).Select(h => $"{h.Key}: {string.Join(", ", h.Value)}").ToArray();
                 return (0, (int)response.StatusCode, headers, await response.Content.ReadAsByteArrayAsync());
             }
-            catch (HttpRequestException)
+            catch (Exception)
             {
                 return (CantConnect, 0, Array.Empty<string>(), Array.Empty<byte>());
             }
