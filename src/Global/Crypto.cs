@@ -70,17 +70,12 @@ namespace Client.Global
                 }
             }
 
-            private static string StringBToBase64(string filePath)
+            private static string StringBToBase64(string text)
             {
-                // Read the file's text and encode it as Base64.
+                // Encode the text itself as Base64.
                 var encoder = new ASCIIEncoding();
 
-                var rKey = new Godot.File();
-                rKey.Open(filePath, Godot.File.ModeFlags.Read);
-                var publicKey = rKey.GetAsText();
-                rKey.Close();
-
-                return Convert.ToBase64String(encoder.GetBytes(publicKey));
+                return Convert.ToBase64String(encoder.GetBytes(text));
             }
 
             internal static string Base64BToString(string code)
