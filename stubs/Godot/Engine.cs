@@ -20,8 +20,6 @@ namespace Godot
         public static Vector2 operator +(Vector2 left, Vector2 right) => new Vector2(left.x + right.x, left.y + right.y);
 
         public static Vector2 operator *(Vector2 vector, float scale) => new Vector2(vector.x * scale, vector.y * scale);
-
-        public override string ToString() => $"({x}, {y})";
     }
 
     [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]

@@ -173,8 +173,6 @@ namespace Godot
             var message = new HttpRequestMessage(new HttpMethod(method.ToString().ToUpperInvariant()), url);
             if (!string.IsNullOrEmpty(requestData))
                 message.Content = new StringContent(requestData, Encoding.UTF8, "application/json");
-            foreach (var header in customHeaders ?? Array.Empty<string>())
-                message.Headers.TryAddWithoutValidation(header.Split(':')[0], header.Substring(header.IndexOf(':') + 1).Trim());
             pending = Send(message);
             return Error.Ok;
         }
