@@ -33,13 +33,11 @@ namespace Host
             if (name != null)
                 globals.Set("player_name", name);
 
-            var saved = new File();
-            if (saved.FileExists(UserData))
+            var saved = SavedUserData();
+            if (saved != null)
             {
                 GD.Print("Signing in with the saved token");
-                saved.Open(UserData, File.ModeFlags.Read);
-                firebase.Call("TokenSignIn", JsonConvert.DeserializeObject<UserLocalData>(saved.GetAsText()).RefreshToken, httpRequest);
-                saved.Close();
+                firebase.Call("TokenSignIn", saved.RefreshToken, httpRequest);
             }
             else
             {
@@ -87,6 +85,18 @@ namespace Host
             tree.Root.AddChild(new Firebase() { Name = "Firebase" });
             tree.Root.AddChild(new HTTPRequest() { Name = "HTTPRequest" });
             return tree;
+        }
+
+        /// <summary>The user data that global_variables saved in an earlier session, or null when there is none.</summary>
+        public static UserLocalData SavedUserData()
+        {
+            var file = new File();
+            if (!file.FileExists(UserData))
+                return null;
+            file.Open(UserData, File.ModeFlags.Read);
+            var saved = JsonConvert.DeserializeObject<UserLocalData>(file.GetAsText());
+            file.Close();
+            return saved;
         }
 
         /// <summary>Runs frames until the HTTPRequest is idle: its request and those that follow from it are done.</summary>

@@ -27,8 +27,8 @@ namespace Client.Tests
             var id = SignInAnonymously("Ann", 1012);
 
             Assert.NotEmpty((string)Globals.Get("access_token"));
-            Assert.Equal(id, Saved().LocalId);
-            Assert.NotEmpty(Saved().RefreshToken);
+            Assert.Equal(id, Program.SavedUserData().LocalId);
+            Assert.NotEmpty(Program.SavedUserData().RefreshToken);
             AssertEntry(id, "Ann", 1012);
         }
 
@@ -39,7 +39,7 @@ namespace Client.Tests
             var token = Globals.Get("access_token");
             Globals.Set("player_local_id", null);
 
-            TokenSignIn(Saved().RefreshToken);
+            TokenSignIn(Program.SavedUserData().RefreshToken);
 
             Assert.Equal(id, Globals.Get("player_local_id"));
             Assert.NotEqual(token, Globals.Get("access_token"));
@@ -55,7 +55,7 @@ namespace Client.Tests
             Assert.NotEqual(id, Globals.Get("player_local_id"));
 
             StandIn.Firebase.DisableUser((string)Globals.Get("player_local_id"));
-            var refreshToken = Saved().RefreshToken;
+            var refreshToken = Program.SavedUserData().RefreshToken;
             Globals.Set("player_local_id", null);
             TokenSignIn(refreshToken);
             Assert.Null(Globals.Get("player_local_id"));
@@ -115,13 +115,6 @@ namespace Client.Tests
         {
             Firebase.Call("TokenSignIn", refreshToken, Http);
             Program.Finish(tree, Http);
-        }
-
-        private static UserLocalData Saved()
-        {
-            var file = new File();
-            file.Open("user://userdata.json", File.ModeFlags.Read);
-            return JsonConvert.DeserializeObject<UserLocalData>(file.GetAsText());
         }
 
         /// <summary>The scores that GetScores asks for, as its HTTPRequest's request_completed gives them.</summary>
