@@ -26,6 +26,8 @@ namespace Client.Global
                             writer.WriteLine(privateKey);
                             writer.Close();
                         }
+                    else
+                        rsa.FromXmlString(File.ReadAllText(privateKeyFilePath));
 
                     // Store the public key on the players device as a Base64 encoded string.
                     var publicKey = rsa.ToXmlString(false);

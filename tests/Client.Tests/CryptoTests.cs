@@ -29,6 +29,14 @@ namespace Client.Tests
 
                 Assert.True(rsa.VerifyData(Encoding.ASCII.GetBytes("score 42"), signature, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
                 Assert.False(rsa.VerifyData(Encoding.ASCII.GetBytes("score 43"), signature, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
+
+                // A later run keeps the private key file; with public.xml gone it stores that key's public key.
+                File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "godot", "app_userdata", "Client", "public.xml"));
+                Methods.Crypto.GenerateKey();
+                file.Open("user://public.xml", Godot.File.ModeFlags.Read);
+                rsa.FromXmlString(Methods.Crypto.Base64BToString(file.GetAsText()));
+
+                Assert.True(rsa.VerifyData(Encoding.ASCII.GetBytes("score 42"), signature, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
             }
             finally
             {
