@@ -27,15 +27,15 @@ namespace Client.Classes
         public string UserId { get; set; }
 
         [JsonProperty(PropertyName = "expires_in", NullValueHandling = NullValueHandling.Ignore)]
-        public string ExpiresIn2 { set => ExpiresIn = value; }
+        public string TokenExpiresIn { set => ExpiresIn = value; }
 
         [JsonProperty(PropertyName = "token_type", NullValueHandling = NullValueHandling.Ignore)]
         public string TokenType { get; set; }
 
         [JsonProperty(PropertyName = "refresh_token", NullValueHandling = NullValueHandling.Ignore)]
-        public string RefreshToken2 { set => RefreshToken = value; }
+        public string TokenRefreshToken { set => RefreshToken = value; }
 
         [JsonProperty(PropertyName = "id_token", NullValueHandling = NullValueHandling.Ignore)]
-        public string IdToken2 { set => IdToken = value; }
+        public string TokenIdToken { set => IdToken = value; }
     }
 }
