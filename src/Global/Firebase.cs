@@ -99,14 +99,14 @@ namespace Client.Global
         /// Exchanges a saved refresh token for a new id token. Any failure except a disabled
         /// account falls back to a fresh anonymous sign-in, which creates a new user id.
         /// </summary>
-        private async void TokenSignIn(string userLocalTokenId, HTTPRequest httpRequest)
+        private async void TokenSignIn(string refreshToken, HTTPRequest httpRequest)
         {
             try
             {
                 var payload = new Dictionary<string, string>()
                 {
                     { "grant_type", "refresh_token" },
-                    { "refresh_token", userLocalTokenId }
+                    { "refresh_token", refreshToken }
                 };
 
                 httpRequest.Request(this.TokenSignInURL, null, false, HTTPClient.Method.Post, JsonConvert.SerializeObject(payload));
