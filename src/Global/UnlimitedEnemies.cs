@@ -153,10 +153,10 @@ namespace Client.Global
             var enemy = (Position2D)this.EnemySpawn.Instance();
 
             // random x pos in range 
-            var randomXPos = new Random();
+            var random = new Random();
             // Each spawn picks one of the two generator positions at random, and any power-up or
             // asteroid spawned with it shares the same x.
-            var xPos = randomXPos.Next(2) == 0 ? this.LeftEnemiesGen.GlobalPosition.x : this.RightEnemiesGen.GlobalPosition.x;
+            var xPos = random.Next(2) == 0 ? this.LeftEnemiesGen.GlobalPosition.x : this.RightEnemiesGen.GlobalPosition.x;
 
             enemy.Position = new Vector2(xPos, this.Position.y);
 
