@@ -54,10 +54,9 @@ namespace Client.Global
                 {
                     var ByteConverter = new ASCIIEncoding();
                     var rsa = new RSACryptoServiceProvider();
-                    var privateKeyFromFile = privateKeyFilePath;
                     var privateKey = "";
 
-                    using (var reader = File.OpenText(privateKeyFromFile))
+                    using (var reader = File.OpenText(privateKeyFilePath))
                         privateKey = reader.ReadToEnd();
 
                     rsa.FromXmlString(privateKey);
