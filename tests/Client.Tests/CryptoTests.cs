@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Client.Tests
 {
-    /// <summary>Job 12: the maker's key tool, on keys of its own.</summary>
+    /// <summary>The maker's key tool, on keys of its own.</summary>
     public class CryptoTests
     {
         [Fact]

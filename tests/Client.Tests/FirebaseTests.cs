@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Client.Tests
 {
-    /// <summary>Jobs 7 to 11 and 13: a Firebase node in a tree with global_variables, as the start builds it.</summary>
+    /// <summary>Sign-in, scores and the bad-word list: a Firebase node in a tree with global_variables, as the start builds it.</summary>
     public class FirebaseTests
     {
         private readonly SceneTree tree = Program.StartTree();

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Client.Tests
 {
-    /// <summary>Jobs 1 to 6, in a tree as the start builds it.</summary>
+    /// <summary>Utils, the purchase signature check and the spawner, in a tree as the start builds it.</summary>
     public class GameTests
     {
         [Fact]
